@@ -28,6 +28,7 @@ namespace vs.com.galretro.dds.util.watchdog
             : base(idcic, idcil)
         {
             DDSHelper.IDCIConfiguration = idcic;
+            DDSHelper.IDCILog = idcil;
             // The form gets its own STA thread with its own message loop, because the
             // constructor's caller goes on to block in start().
             m_thdWatchDogForm = new Thread(o =>
