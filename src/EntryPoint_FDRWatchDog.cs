@@ -40,8 +40,8 @@ namespace vs.com.galretro.dds.util.watchdog
             });
             m_thdWatchDogForm.Name = "WatchDogForm1";
             m_thdWatchDogForm.ApartmentState = ApartmentState.STA;
-            // m_wdf1 stays null until this thread has built the form, so startWatchDog and
-            // stopWatchDog spin until it is set.
+            // m_wdf1 stays null until this thread has built the form, and its window handle comes
+            // later, in Application.Run, so startWatchDog and stopWatchDog spin until both exist.
             m_thdWatchDogForm.Start(this);
         }
         public override bool init()
@@ -87,6 +87,7 @@ namespace vs.com.galretro.dds.util.watchdog
             }
             if (m_wdf1 != null)
             {
+                while (!m_wdf1.IsHandleCreated && !m_wdf1.IsDisposed) Thread.Sleep(300);
                 // Puts the buttons back into the stopped state so the timer tick returns early
                 // before the form is closed.
                 m_wdf1.disableWatch();
@@ -115,11 +116,12 @@ namespace vs.com.galretro.dds.util.watchdog
         private Thread m_thdWatchDogForm;
 
         /// <summary>
-        /// Blocks the caller until the form exists, then presses Start on the form's own thread.
+        /// Blocks the caller until the form and its window handle exist, then presses Start on the
+        /// form's own thread.
         /// </summary>
         public void startWatchDog()
         {
-            while (m_wdf1 == null) Thread.Sleep(300);
+            while (m_wdf1 == null || !m_wdf1.IsHandleCreated && !m_wdf1.IsDisposed) Thread.Sleep(300);
             m_wdf1.Invoke(new Action(() =>
             {
                 m_wdf1.btnStartWatch_Click(null, null);
@@ -127,7 +129,7 @@ namespace vs.com.galretro.dds.util.watchdog
         }
         public void stopWatchDog()
         {
-            while (m_wdf1 == null) Thread.Sleep(300);
+            while (m_wdf1 == null || !m_wdf1.IsHandleCreated && !m_wdf1.IsDisposed) Thread.Sleep(300);
             m_wdf1.Invoke(new Action(() =>
             {
                 m_wdf1.btnStopWatch_Click(null, null);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 
 using vs.com.dalbero.easbg.easbu.dci.ped.impl;
@@ -26,7 +27,8 @@ namespace vs.com.galretro.dds.util.watchdog.tests
 
         public WatchDogTests()
         {
-            m_sName = "wd" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            // A dot in the name, as in a.b.exe, is part of the process name.
+            m_sName = "wd" + Guid.NewGuid().ToString("N").Substring(0, 10) + ".v2";
             m_sDir = Path.Combine(Path.GetTempPath(), m_sName);
             Directory.CreateDirectory(m_sDir);
             File.Copy("/bin/sleep", Path.Combine(m_sDir, m_sName));
@@ -107,8 +109,12 @@ namespace vs.com.galretro.dds.util.watchdog.tests
             int iPid = waitForWatched(0);
             string[] cmdline = File.ReadAllText("/proc/" + iPid + "/cmdline").TrimEnd('\0').Split('\0');
             Assert.Equal(new[] { "300", "300" }, cmdline.Skip(1));
-            Process.GetProcessById(iPid).Kill();
-            int iNewPid = waitForWatched(iPid);
+            // Under Mono an idle program reads as not responding, so all three checks fail and
+            // the watchdog kills it as hung, then starts it again.
+            int iRestartedPid = waitForWatched(iPid);
+            Assert.DoesNotContain(iPid, watchedPids());
+            Process.GetProcessById(iRestartedPid).Kill();
+            int iNewPid = waitForWatched(iRestartedPid);
 
             app.stop();
             Assert.True(thdStart.Join(10000));
@@ -155,6 +161,9 @@ namespace vs.com.galretro.dds.util.watchdog.tests
         {
             DCIApplicationBase app = create("0", "1");
             start(app);
+            // Called as soon as the form object is set, before its window handle exists.
+            FieldInfo fiForm = app.GetType().GetField("m_wdf1", BindingFlags.NonPublic | BindingFlags.Instance);
+            while (fiForm.GetValue(app) == null) { }
 
             ((IWCFServiceObserver)app).onServiceOpened("http://localhost:8733/dds/mex");
             Assert.True(settingIs("CONFIG.WatchedProgram.Arguments=http://localhost:8733/dds/mex"));

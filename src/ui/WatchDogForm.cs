@@ -81,6 +81,7 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                 if (m_thdStartProcess == null || !m_thdStartProcess.IsAlive)
                 {
                     m_thdStartProcess = new Thread(m_newTask);
+                    m_thdStartProcess.IsBackground = true;
                     m_thdStartProcess.Start();
                 }
                 // A new process starts with clean counters.
@@ -96,14 +97,14 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                 //check CPU
                 double cpu = getCPU(p.ProcessName);
                 // A check fails when CPU is below 1.0 percent. A counter trips only when it goes
-                // past the limit, e.g. with a limit of 3 it trips on the 4th failure in a row.
+                // past the limit, e.g. with a limit of 3 it trips on the 4th failure in a row and on
+                // each one after it, so checks that fail together trip together.
                 if (cpu < 1.0)
                 {
                     if (++m_CpuFailedCount > DeadProcessFailedCount)
                     {
                         if (DDSHelper.IsDebug) Console.WriteLine("tmrCheckProcess_Tick(): CPU failed-cou is reached: value = {0}", m_CpuFailedCount);
                         ++iErrorStatus;
-                        m_CpuFailedCount = 0;
                     }
                 }
                 else
@@ -117,8 +118,6 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                     {
                         if (DDSHelper.IsDebug) Console.WriteLine("tmrCheckProcess_Tick(): Response failed-cou is reached: value = {0}", m_ResponseFailedCount);
                         ++iErrorStatus;
-                        // This return ends the tick before the RAM check and the kill check run.
-                        m_ResponseFailedCount = 0; return;
                     }
                 }
                 else
@@ -134,7 +133,6 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                     {
                         if (DDSHelper.IsDebug) Console.WriteLine("tmrCheckProcess_Tick(): RAM failed-cou is reached: value = {0}", m_MemoryFailedCount);
                         ++iErrorStatus;
-                        m_MemoryFailedCount = 0; return;
                     }
                 }
                 else
@@ -162,11 +160,13 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                 // The first NextValue of a new counter returns 0, so a second reading is taken 100
                 // ms later. The result is divided by core count so it runs from 0 to 100, e.g. 200
                 // on 4 cores gives 50.
-                PerformanceCounter PerfCounter = new PerformanceCounter("Process", "% Processor Time", ProcessName);
-                PerfCounter.NextValue();
-                System.Threading.Thread.Sleep(100);
-                double result = PerfCounter.NextValue() / Environment.ProcessorCount;
-                return Math.Round(result, 1);
+                using (PerformanceCounter PerfCounter = new PerformanceCounter("Process", "% Processor Time", ProcessName))
+                {
+                    PerfCounter.NextValue();
+                    System.Threading.Thread.Sleep(100);
+                    double result = PerfCounter.NextValue() / Environment.ProcessorCount;
+                    return Math.Round(result, 1);
+                }
             }
             catch (Exception ex)
             {
@@ -211,6 +211,7 @@ namespace vs.com.galretro.dds.util.watchdog.ui
             // Blocks this background thread until the program exits.
             newProcess.Start();
             newProcess.WaitForExit();
+            newProcess.Dispose();
         }
 
         private void cbDefaultToCheckProcess_CheckedChanged(object sender, EventArgs e)

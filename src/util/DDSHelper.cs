@@ -50,9 +50,9 @@ namespace vs.com.galretro.dds.util.watchdog.util
                 FileInfo fi = new FileInfo(sPath);
                 if (!fi.Exists)
                     throw new Exception(string.Format("watched program path is invalid: path = {0}", sPath));
-                // Keeps the text before the first dot, e.g. "a.b.exe" gives "a", which is the name
+                // Drops only an .exe extension, e.g. "a.b.exe" gives "a.b", which is the name
                 // GetProcessesByName matches.
-                return fi.Name.Split('.')[0];
+                return fi.Extension.Equals(".exe", StringComparison.OrdinalIgnoreCase) ? Path.GetFileNameWithoutExtension(fi.Name) : fi.Name;
             }
         }
         public static string WatchedProcessPath
