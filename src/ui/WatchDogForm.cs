@@ -193,8 +193,8 @@ namespace vs.com.galretro.dds.util.watchdog.ui
         /// <summary>
         /// 开启一个给定路径的应用程序
         /// </summary>
-        /// <param name="processName"></param>
-        private static void startNewTask(string processName)
+        /// <param name="processPath"></param>
+        private static void startNewTask(string processPath)
         {
             Process newProcess = new Process()
             {
@@ -204,7 +204,7 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                                 RedirectStandardOutput = false,
                                 RedirectStandardError = false,
                                 CreateNoWindow = true,
-                                FileName = processName,
+                                FileName = processPath,
                                 Arguments = DDSHelper.WatchedProcessArguments.Replace(',', ' '),
                             }
             };
