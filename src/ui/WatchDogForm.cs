@@ -75,12 +75,11 @@ namespace vs.com.galretro.dds.util.watchdog.ui
             var processes = Process.GetProcessesByName(DDSHelper.WatchedProcessName);
             if (processes.Length == 0)
             {
-                m_newTask = new ThreadStart(() => startNewTask(DDSHelper.WatchedProcessPath));
                 // Only one launcher thread at a time; it lives as long as the started program,
                 // because startNewTask waits for it to exit.
                 if (m_thdStartProcess == null || !m_thdStartProcess.IsAlive)
                 {
-                    m_thdStartProcess = new Thread(m_newTask);
+                    m_thdStartProcess = new Thread(() => startNewTask(DDSHelper.WatchedProcessPath));
                     m_thdStartProcess.IsBackground = true;
                     m_thdStartProcess.Start();
                 }
@@ -189,7 +188,6 @@ namespace vs.com.galretro.dds.util.watchdog.ui
             }
         }
 
-        private ThreadStart m_newTask;
         /// <summary>
         /// 开启一个给定路径的应用程序
         /// </summary>
