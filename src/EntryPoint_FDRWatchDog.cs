@@ -55,7 +55,7 @@ namespace vs.com.galretro.dds.util.watchdog
             base.start();
             Console.Out.WriteLine("{0}: start() is called.", Assembly.GetExecutingAssembly().FullName);
 
-            IApplicationContext ctx = ContextRegistry.GetContext();
+            ContextRegistry.GetContext();
             // Heartbeat every 3 seconds until stopped; a failed heartbeat is logged and the loop
             // carries on.
             while (!this.IsStopped)

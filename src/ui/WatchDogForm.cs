@@ -167,7 +167,7 @@ namespace vs.com.galretro.dds.util.watchdog.ui
                     return Math.Round(result, 1);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any counter error reads as 0, which counts as a CPU failure.
                 return 0.0;
